@@ -228,12 +228,12 @@ namespace BulkBrew.Example
 
         private static string Render(Transform node)
         {
-            var button = node.GetComponent<Button>();
-            var text = node.GetComponent<TextMeshProUGUI>();
             if (!node.gameObject.activeSelf)
             {
                 return "";
             }
+            var button = node.GetComponent<Button>();
+            var text = node.GetComponent<TextMeshProUGUI>();
             if (button != null)
             {
                 return "[" + Label(button) + "]";
